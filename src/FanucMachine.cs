@@ -137,8 +137,7 @@ namespace CHATTER_FANUC
                     ChatterAPI.sendData(sendData, payloadHeaders, this.appCfg);
                 }
 
-                // Leaving isConnected false makes the next Loop call retry Connect instead of
-                // polling.
+                // Clearing isConnected makes the next Loop call retry Connect instead of polling.
                 isConnected = false;
             }
         }
@@ -155,12 +154,13 @@ namespace CHATTER_FANUC
 
 
             // A result of -1 from GetMode means no handle or a failed status read, and it is the
-            // only condition here that forces a reconnect.
+            // only condition here that forces a reconnect. Connect runs while still connected, so a
+            // failure there is reported once and clears isConnected.
             short newMode = (short)GetMode();
 
             if (newMode == -1)
             {
-                isConnected = false;
+                Connect();
                 return; 
             }
 

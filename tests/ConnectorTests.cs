@@ -84,6 +84,21 @@ namespace CHATTER_FANUC.Tests
         }
 
         [Fact]
+        public void lostCncIsReportedOnceAndPollingResumes()
+        {
+            service.setCnc("127.0.0.13", cnc(1200));
+            startMachine(13);
+            Assert.Equal(firstBatch, service.next(13));
+
+            service.setCnc("127.0.0.13", null);
+            Assert.Equal("6=True 7=" + FanucMachine.ErrorDescriptions[-16], service.next(13));
+            Assert.Null(service.next(13, 3500));
+
+            service.setCnc("127.0.0.13", cnc(900));
+            Assert.Equal("21=900", service.next(13));
+        }
+
+        [Fact]
         public void rules()
         {
             // GetMacroVar places dec_val's decimal point in mcr_val.
