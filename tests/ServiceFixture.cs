@@ -100,6 +100,7 @@ namespace CHATTER_FANUC.Tests
         public void Dispose()
         {
             service.Kill(true);
+            Directory.Delete(folder, true);
         }
     }
 }
