@@ -6,6 +6,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
+using System.Globalization;
 
 namespace CHATTER_FANUC
 {
@@ -20,8 +21,8 @@ namespace CHATTER_FANUC
         /// </summary>
         public UInt16 HSSBHandle = 0;
         /// <summary>
-        /// Maps FOCAS return codes to readable text. A code missing from this table makes the
-        /// indexer throw KeyNotFoundException in Connect and LogError.
+        /// Maps FOCAS return codes to readable text. Connect and LogError fall back to
+        /// "Error Code N" for a code missing from this table.
         /// </summary>
         public static Dictionary<short, string> ErrorDescriptions = new Dictionary<short, string>() {
             { -17, "Protocol error: Data from Ethernet Board is incorrect."},
@@ -113,9 +114,7 @@ namespace CHATTER_FANUC
             {
                 Console.WriteLine("Error:");
                 Console.WriteLine(ret);
-                // A return code with no entry in ErrorDescriptions throws here, and the exception
-                // leaves the polling thread.
-                Console.WriteLine(ErrorDescriptions[ret]);
+                Console.WriteLine(ErrorDescriptions.GetValueOrDefault(ret, "Error Code " + ret));
 
                 string key = this.appCfg.key;
 
@@ -123,7 +122,7 @@ namespace CHATTER_FANUC
                 // Data type 6 is the alarm-active flag and 7 is the alarm text, the same ids
                 // LoopStep uses, so a failed connect shows up as an alarm.
                 sendData.Add(new Transaction(this.id, 6, "True"));
-                sendData.Add(new Transaction(this.id, 7, ErrorDescriptions[ret]));
+                sendData.Add(new Transaction(this.id, 7, ErrorDescriptions.GetValueOrDefault(ret, "Error Code " + ret)));
 
                 Dictionary<string, string> payloadHeaders = new Dictionary<string, string>() {
                         { "nodeID", this.id.ToString() },
@@ -188,7 +187,7 @@ namespace CHATTER_FANUC
                 // so a real reading of -1 would otherwise look unchanged.
                 if (value != macroVar.value || !this.init)
                 {
-                    transactions.Add(new Transaction(this.id, macroVar.fkDataType, value.ToString()));
+                    transactions.Add(new Transaction(this.id, macroVar.fkDataType, value.ToString(CultureInfo.InvariantCulture)));
                     Console.WriteLine(macroVar.fkDataType + " CHANGED!");
                     changed = true;
                 }
@@ -391,16 +390,16 @@ namespace CHATTER_FANUC
                 else if (mValue.dec_val > 9)
                 {
                     s = s.Insert(0, ".");
-                    double multiplier = Convert.ToDouble(s);
+                    double multiplier = Convert.ToDouble(s, CultureInfo.InvariantCulture);
                     multiplier = multiplier / Math.Pow(10, (mValue.dec_val - 9));
 
-                    return multiplier;
+                    return mValue.mcr_val < 0 ? -multiplier : multiplier;
                 }
 
                 if (mValue.mcr_val < 0)
                     s = "-" + s;
 
-                return Convert.ToDouble(s);
+                return Convert.ToDouble(s, CultureInfo.InvariantCulture);
             }
             else
             {
@@ -589,8 +588,7 @@ namespace CHATTER_FANUC
 
 
         /// <summary>
-        /// CallerMemberName fills in the calling method's name. A code missing from
-        /// ErrorDescriptions throws on the last line.
+        /// CallerMemberName fills in the calling method's name.
         /// </summary>
         public static void LogError(short error, [CallerMemberName]string caller=null)
         {
@@ -598,7 +596,7 @@ namespace CHATTER_FANUC
                 Console.WriteLine("Error in " + caller + ": " + ((Focas1.focas_ret)error).ToString() + ", Error Code " + error);
             else
                 Console.WriteLine("Error: " + ((Focas1.focas_ret)error).ToString() + ", Error Code " + error);
-            Console.WriteLine(ErrorDescriptions[error]);
+            Console.WriteLine(ErrorDescriptions.GetValueOrDefault(error, "Error Code " + error));
 
         }
          }

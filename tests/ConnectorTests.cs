@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -46,6 +47,8 @@ namespace CHATTER_FANUC.Tests
             string folder = Directory.CreateDirectory(Path.Combine(service.folder, "connector")).FullName;
             File.WriteAllText(Path.Combine(folder, "appSettings.json"), JObject.FromObject(service.appConfig("box-start")).ToString());
 
+            // A host whose culture writes decimals with a comma reports the same values.
+            Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
             Process connector = ServiceFixture.start("CHATTER_FANUC.dll", folder);
             connector.OutputDataReceived += (sender, e) => { };
             connector.BeginOutputReadLine();
