@@ -15,30 +15,30 @@ namespace CHATTER_FANUC
             Console.WriteLine("Starting Chatter Connector....");
 
             // Reads appSettings.json from the working directory, not the executable's directory.
-            string myFileToRead = Path.Combine( Directory.GetCurrentDirectory(), "appSettings.json");
-            Console.WriteLine(myFileToRead);
-            string json = File.ReadAllText(myFileToRead);
-            AppConfig cfgNew = JsonConvert.DeserializeObject<AppConfig>(json);
+            string settingsPath = Path.Combine( Directory.GetCurrentDirectory(), "appSettings.json");
+            Console.WriteLine(settingsPath);
+            string json = File.ReadAllText(settingsPath);
+            AppConfig appCfg = JsonConvert.DeserializeObject<AppConfig>(json);
 
             // Only prints whether the key is set, so the key itself never appears in console
             // output.
-            Console.WriteLine(string.IsNullOrEmpty(cfgNew.key) ? "No key set" : "Key: ****");
-            Console.WriteLine(cfgNew.boxID);
-            Console.WriteLine(cfgNew.handshakeEndpoint);
-            Console.WriteLine(cfgNew.endpoint);
+            Console.WriteLine(string.IsNullOrEmpty(appCfg.key) ? "No key set" : "Key: ****");
+            Console.WriteLine(appCfg.boxID);
+            Console.WriteLine(appCfg.handshakeEndpoint);
+            Console.WriteLine(appCfg.endpoint);
 
             // Each machine config comes from the central service; every entry becomes a
             // FanucMachine that polls on its own thread.
-            List<MachineConfig> machineConfigs = ChatterAPI.getMachineConfigs(cfgNew);
+            List<MachineConfig> machineConfigs = ChatterAPI.getMachineConfigs(appCfg);
             List<Machine> machines = new List<Machine>();
 
 
             machineConfigs.ForEach(cfg => {
-                machines.Add(new FanucMachine(cfg, cfgNew));
+                machines.Add(new FanucMachine(cfg, appCfg));
             });
             machines.ForEach(machine => {
-                Thread myNewOne = new Thread(new ThreadStart(machine.DoWork)); 
-                myNewOne.Start();
+                Thread machineThread = new Thread(new ThreadStart(machine.DoWork)); 
+                machineThread.Start();
             });
 
             Console.WriteLine("\n\nLoading Complete\n\n");
