@@ -116,8 +116,6 @@ namespace CHATTER_FANUC
                 Console.WriteLine(ret);
                 Console.WriteLine(ErrorDescriptions.GetValueOrDefault(ret, "Error Code " + ret));
 
-                string key = this.appCfg.key;
-
                 List<Transaction> sendData = new List<Transaction>();
                 // Data type 6 is the alarm-active flag and 7 is the alarm text, the same ids
                 // LoopStep uses, so a failed connect shows up as an alarm.
@@ -126,7 +124,7 @@ namespace CHATTER_FANUC
 
                 Dictionary<string, string> payloadHeaders = new Dictionary<string, string>() {
                         { "nodeID", this.id.ToString() },
-                        { "key", key }
+                        { "key", this.appCfg.key }
                 };
 
                 // The alarm is sent only on the transition from connected to failed, so repeated
@@ -193,7 +191,7 @@ namespace CHATTER_FANUC
                 }
                 // The stored value is updated even when it is unchanged, so later passes compare
                 // against the latest reading.
-                macroVar.value = (double)value;
+                macroVar.value = value;
             });
 
 
@@ -232,7 +230,7 @@ namespace CHATTER_FANUC
             {
                 // Data type ids used by this method: 1 mode, 2 program, 7 alarm text, 9 message
                 // text, 6 alarm flag, 8 message flag, 21 spindle speed.
-                transactions.Add(new Transaction(this.id, 1, ModeString((short)newMode)));
+                transactions.Add(new Transaction(this.id, 1, ModeString(newMode)));
                 changed = true;
             }
 
@@ -297,11 +295,9 @@ namespace CHATTER_FANUC
                 loopCounter++;
             }
 
-            string key = this.appCfg.key;
-
             Dictionary<string, string> payloadHeaders = new Dictionary<string, string>() {
                         { "nodeID", this.id.ToString() },
-                        { "key", key }
+                        { "key", this.appCfg.key }
                 };
 
             Console.WriteLine("Counter: " + this.loopCounter);
@@ -474,7 +470,7 @@ namespace CHATTER_FANUC
             {
                 if (message.msg1.data != null)
                 {
-                    messageString = ((string)message.msg1.data).ToString();
+                    messageString = message.msg1.data;
                 }
                 else
                 {
