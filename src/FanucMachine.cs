@@ -114,13 +114,14 @@ namespace CHATTER_FANUC
             {
                 Console.WriteLine("Error:");
                 Console.WriteLine(ret);
-                Console.WriteLine(ErrorDescriptions.GetValueOrDefault(ret, "Error Code " + ret));
+                string description = ErrorDescriptions.GetValueOrDefault(ret, "Error Code " + ret);
+                Console.WriteLine(description);
 
                 List<Transaction> sendData = new List<Transaction>();
                 // Data type 6 is the alarm-active flag and 7 is the alarm text, the same ids
                 // LoopStep uses, so a failed connect shows up as an alarm.
                 sendData.Add(new Transaction(this.id, 6, "True"));
-                sendData.Add(new Transaction(this.id, 7, ErrorDescriptions.GetValueOrDefault(ret, "Error Code " + ret)));
+                sendData.Add(new Transaction(this.id, 7, description));
 
                 Dictionary<string, string> payloadHeaders = new Dictionary<string, string>() {
                         { "nodeID", this.id.ToString() },
